@@ -558,10 +558,13 @@ namespace FD_IPSW_Downloader
             sinfo.UseShellExecute = false;
             sinfo.WindowStyle = ProcessWindowStyle.Hidden;
             sinfo.CreateNoWindow = true;
+            sinfo.RedirectStandardOutput = true;
             //unzip
             logIt("Debug:" + Method, "unzip ipsw");
             sinfo.Arguments = string.Format("x \"{0}\" -o\"{1}\" \"{2}\" -aoa", fullPath, destPath, fileName);
             var process = Process.Start(sinfo);
+            process.OutputDataReceived += p_OutputData;
+            process.BeginOutputReadLine();
             process.WaitForExit(1000 * 60 * 20);
             if (!process.HasExited)
             {
@@ -593,6 +596,8 @@ namespace FD_IPSW_Downloader
             //update archive
             sinfo.Arguments = string.Format("u \"{0}\" \"{1}\"", zipPath, tempDMG);
             process = Process.Start(sinfo);
+            process.OutputDataReceived += p_OutputData;
+            process.BeginOutputReadLine();
             process.WaitForExit(1000 * 60 * 20);
             if (!process.HasExited)
             {
