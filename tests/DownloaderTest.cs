@@ -42,10 +42,7 @@ namespace IPSW.Tests
                 File.Copy(stub, Path.Combine(runtimeDir, name), true);
             }
 
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            Port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
+            Port = FreePort();
             Server = new Server(Root, Port);
             Server.Start();
 
@@ -55,6 +52,15 @@ namespace IPSW.Tests
             Wrapper.ipswUrl = string.Format("http://127.0.0.1:{0}/ipsw_list.json", Port);
             Wrapper.DevelopMode = true;
             Wrapper.Stop = false;
+        }
+
+        internal static int FreePort()
+        {
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            return port;
         }
 
         public void Dispose()

@@ -77,7 +77,7 @@ namespace IPSWCleaner
             try
             {
                 // The wrapper is disposed before deletion starts.
-                using (DeletionWrapper iDeletion = new DeletionWrapper(strTargetFolderPath, strProfileServerUrl))
+                using (DeletionWrapper iDeletion = new DeletionWrapper(strTargetFolderPath, String.IsNullOrEmpty(strJsonFilePath) ? strProfileServerUrl : strJsonFilePath))
                 {
                     var dic = iDeletion.GetVersionList();
                     var iLatest = iDeletion.GetLatestIpsw();
@@ -152,7 +152,7 @@ namespace IPSWCleaner
             if (Directory.Exists(strTargetFolderPath) == true)
             {
                 IList iList = new List<string>();
-                using (DeletionWrapper iDeletion = new DeletionWrapper(strTargetFolderPath, strProfileServerUrl))
+                using (DeletionWrapper iDeletion = new DeletionWrapper(strTargetFolderPath, String.IsNullOrEmpty(strJsonFilePath) ? strProfileServerUrl : strJsonFilePath))
                 {
                     dicVersion = iDeletion.GetVersionList();
                     iList = iDeletion.GetLatestIpsw();
@@ -171,6 +171,7 @@ namespace IPSWCleaner
                         bJsonDeleteSelect = false,
                         bLatest = iList.Contains(Path.GetFileName(ipsw)),
                     }).ToList();
+                    el.ForEach(row => row.PropertyChanged += item_PropertyChanged);
                     listFinalJson.AddRange(el);
                 }
                 dgContent.ItemsSource = null;
