@@ -74,6 +74,9 @@ namespace FD_IPSW_Downloader
         {
             using (Form_SetIP setIP = new Form_SetIP(this.g_exePath, this))
             {
+                // Set before showing: set in Load, Mono recreates the shown dialog's window and
+                // leaves the old one, whose mouse events reach the form after it is disposed.
+                setIP.ShowInTaskbar = false;
                 setIP.ShowDialog();
             }
         }
