@@ -1,5 +1,7 @@
+using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace IPSW.Tests
@@ -22,10 +24,26 @@ namespace IPSW.Tests
             Assert.Equal(1000, EntrySize(Path.Combine(Dmg, Ipsw), "small.dmg"));
         }
 
-        [Fact]
-        public void ServedIpswEndsInTheDmgFolderAndIsReported()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ServedIpswEndsInTheDmgFolderAndIsReported(bool relativeDmgFolder)
         {
-            Assert.Equal(0, Wrapper.ReportAndCheckStart());
+            string workingFolder = Environment.CurrentDirectory;
+            if (relativeDmgFolder)
+            {
+                // The wrapper's own default form: a dmg folder relative to the working folder.
+                Environment.CurrentDirectory = Home;
+                Wrapper.dmgFolder = "dmg";
+            }
+            try
+            {
+                Assert.Equal(0, Wrapper.ReportAndCheckStart());
+            }
+            finally
+            {
+                Environment.CurrentDirectory = workingFolder;
+            }
 
             AssertKeptWithTheBiggestImageExtracted();
             Assert.False(File.Exists(Path.Combine(Home, "iosdltmp", Ipsw)));
@@ -57,6 +75,29 @@ namespace IPSW.Tests
 
             Assert.Empty(Requests("POST /api/get_ipsw/"));
             Assert.Empty(Requests("GET /" + Ipsw));
+        }
+
+        [Fact]
+        public void FailedDownloadEndsTheRoundAndTheNextRoundAsksAgain()
+        {
+            // A folder where the download goes makes it fail.
+            string inTheWay = Directory.CreateDirectory(Path.Combine(Home, "iosdltmp", Ipsw)).FullName;
+            int result = 0;
+            Thread work = new Thread(() => result = Wrapper.ReportAndCheckStart());
+            work.Start();
+            bool ended = work.Join(10000);
+            Wrapper.Stop = true;
+            work.Join();
+            int requests = Requests("POST /api/get_ipsw/").Length;
+            Wrapper.Stop = false;
+            Directory.Delete(inTheWay);
+
+            Assert.Equal(0, Wrapper.ReportAndCheckStart());
+
+            Assert.True(ended);
+            Assert.Equal(-1, result);
+            Assert.Equal(1, requests);
+            AssertKeptWithTheBiggestImageExtracted();
         }
     }
 }

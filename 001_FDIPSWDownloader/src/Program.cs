@@ -46,15 +46,21 @@ namespace FD_IPSW_Downloader
                 Environment.Exit(100000);
             }
             // Created with initial ownership and kept in a static field so the name stays held
-            // while the form runs.
-            _m = new System.Threading.Mutex(true, "fd_IPSW_downloader_71114");
+            // while the form runs. A copy that created it in the meantime is told apart here.
+            _m = new System.Threading.Mutex(true, "fd_IPSW_downloader_71114", out exist);
+            if (!exist)
+            {
+                logIt("There is FD_IPSW_downloader running now");
+                Environment.Exit(100000);
+            }
             try
             {
                 
                 Application.Run(new Form1());
             }
-            catch
+            catch (Exception ex)
             {
+                logIt(ex.ToString());
             }
         }
     }

@@ -127,6 +127,8 @@ namespace FD_IPSW_Downloader
             //find mac-address
             g_macAddress = (from nic in NetworkInterface.GetAllNetworkInterfaces()
                             where nic.NetworkInterfaceType == NetworkInterfaceType.Ethernet
+                                || nic.NetworkInterfaceType == NetworkInterfaceType.Wireless80211
+                            orderby nic.NetworkInterfaceType != NetworkInterfaceType.Ethernet
                             select nic.GetPhysicalAddress().ToString()).First();
             g_machineName = Environment.MachineName;
         }
@@ -208,7 +210,10 @@ namespace FD_IPSW_Downloader
                     }
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                logIt("Error:" + Method, ex);
+            }
             g_bPackage = false;
             logIt("Info", Method + "--");
         }
@@ -349,6 +354,12 @@ namespace FD_IPSW_Downloader
                                 else if (ret == (int)ErrorID.FD_REQUESTAWAIT)
                                 {
                                     System.Threading.Thread.Sleep(this.g_sleepTick);
+                                }
+                                else
+                                {
+                                    //a failed download ends this round; the next round asks again
+                                    this.g_percent = 0;
+                                    break;
                                 }
                                 this.g_percent = 0;
                             }
@@ -538,7 +549,7 @@ namespace FD_IPSW_Downloader
             }
             string destPath = g_dmgFolder;
             logIt("info", destPath);
-            DriveInfo defendDrive = new DriveInfo(destPath.Substring(0, 1));
+            DriveInfo defendDrive = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(destPath)));
             if (defendDrive.AvailableFreeSpace < 2147483648)//less than 2gb
             {
                 logIt("Error:" + Method, "there is no enough space on drive");
