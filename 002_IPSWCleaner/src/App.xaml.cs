@@ -96,7 +96,7 @@ namespace IPSWCleaner
             set
             {
                 _bJsonDeleteSelect = value;
-                NotifyPropertyChanged(jsonDeleteItemIPSW);
+                NotifyPropertyChanged("bJsonDeleteSelect");
             }
         }
         public bool bLatest { get; set; }

@@ -157,11 +157,11 @@ namespace IPSWCleaner
                     dicVersion = iDeletion.GetVersionList();
                     iList = iDeletion.GetLatestIpsw();
                 }
-                // The list box and the grid show only the first nKeepQuantity groups. With
-                // nKeepQuantity at 0 both are empty, and Delete stays grey.
-                lbVersion.ItemsSource = dicVersion.Keys.Take(nKeepQuantity);
+                // The list box and the grid show the groups past the first nKeepQuantity, the same
+                // groups that auto mode deletes. With nKeepQuantity at 0 every group is shown.
+                lbVersion.ItemsSource = dicVersion.Keys.Skip(nKeepQuantity);
                 listFinalJson.Clear();
-                var iListIPSW = dicVersion.Values.Take(nKeepQuantity);
+                var iListIPSW = dicVersion.Values.Skip(nKeepQuantity);
                 foreach (var item in iListIPSW)
                 {
                     var el = item.Select(ipsw => new JsonDeleteClass
@@ -193,7 +193,7 @@ namespace IPSWCleaner
                 // This expects at least two '_'-separated parts, with the second one parseable as
                 // a Version. Any other name throws here.
                 string versionStr = instance.jsonDeleteItemIPSW.Split('_')[1];
-                bool bFind = listFinalJson.Any(item => (item.jsonDeleteItemIPSW.Contains(versionStr) && item.bJsonDeleteSelect == true));
+                bool bFind = listFinalJson.Any(item => (item.jsonDeleteItemIPSW.Contains("_" + versionStr + "_") && item.bJsonDeleteSelect == true));
 
                 Version iVersion = new Version(versionStr);
                 if (bFind)
@@ -328,7 +328,7 @@ namespace IPSWCleaner
                     }
                     // Index 0 picks the smallest image and Count - 1 the biggest. With no dmg
                     // lines, "biggest" gives -1 and is skipped. "Smallest" makes the lookup fail,
-                    // the catch below swallows the error, and an empty string is returned.
+                    // the catch below logs the error, and an empty string is returned.
                     var selectedPickIndex = bBiggest?sList.Count - 1: 0;
                     if (selectedPickIndex > -1)
                         strFileName = "" + sList.GetByIndex(selectedPickIndex);
@@ -341,7 +341,10 @@ namespace IPSWCleaner
                     pro.Kill();
                 }
             }
-            catch { }
+            catch (Exception e)
+            {
+                LogIt(e.Message);
+            }
 
             return strFileName;
         }
