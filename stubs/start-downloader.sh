@@ -5,7 +5,7 @@ set -euo pipefail
 root=$(cd "$1" && pwd)
 port=${2:-8080}
 cd "$(dirname "$0")/.."
-exe=001_FDIPSWDownloader/bin/Debug/net48
+exe=FD_IPSW_Downloader/bin/Debug/net48
 
 dotnet build IPSW.sln
 # 7z.exe and 7z.dll where the downloader looks for them: its exe folder (findLimitDMG) and beside
