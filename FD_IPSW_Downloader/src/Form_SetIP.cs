@@ -92,23 +92,23 @@ namespace FD_IPSW_Downloader
         private void maskedTextBox1_KeyPress(object sender, KeyPressEventArgs e)
         {
             int iPos;
-            int num2;
+            int iOctet;
 
             char key = e.KeyChar;
             if (key.CompareTo('.') == 0)
             {
                 iPos = this.maskedTextBox1.SelectionStart;
-                int iItem = 0;
+                int iOffset = 0;
                 // Each octet takes three mask slots plus a dot, so the quotient is the octet and
                 // the remainder the offset in it. Caret 5 gives octet 1, offset 1, and jumps to 8.
-                num2 = Math.DivRem(iPos, 4, out iItem);
+                iOctet = Math.DivRem(iPos, 4, out iOffset);
                 // At offset 0 or in the last octet the caret stays where it is.
-                switch (iItem)
+                switch (iOffset)
                 {
                     case 1:
                     case 2:
                     case 3:
-                        switch (num2)
+                        switch (iOctet)
                         {
                             case 0:
                                 iPos = 4;

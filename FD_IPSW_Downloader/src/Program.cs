@@ -18,37 +18,37 @@ namespace FD_IPSW_Downloader
 
             }
         }
-        private static Mutex _m;
+        private static Mutex _mutex;
         [STAThread]
         static void Main()
         {
-            bool exist = false;
+            bool isOnlyCopy = false;
 
             try
             {
                 // Opening succeeds only if another running copy already created the named mutex.
-                _m = System.Threading.Mutex.OpenExisting("fd_IPSW_downloader_71114");
+                _mutex = System.Threading.Mutex.OpenExisting("fd_IPSW_downloader_71114");
             }
             catch (WaitHandleCannotBeOpenedException)
             {
                 // The flag is true when no other copy holds the name, so false means a copy is
                 // already running.
-                exist = true;
+                isOnlyCopy = true;
             }
             catch (Exception)
             {
 
             }
 
-            if (!exist)
+            if (!isOnlyCopy)
             {
                 logIt("There is FD_IPSW_downloader running now");
                 Environment.Exit(100000);
             }
             // Created with initial ownership and kept in a static field so the name stays held
             // while the form runs. A copy that created it in the meantime is told apart here.
-            _m = new System.Threading.Mutex(true, "fd_IPSW_downloader_71114", out exist);
-            if (!exist)
+            _mutex = new System.Threading.Mutex(true, "fd_IPSW_downloader_71114", out isOnlyCopy);
+            if (!isOnlyCopy)
             {
                 logIt("There is FD_IPSW_downloader running now");
                 Environment.Exit(100000);

@@ -217,7 +217,7 @@ namespace FD_IPSW_Downloader
             g_bPackage = false;
             logIt("Info", Method + "--");
         }
-        private string findLimitIPSW(IList list, bool bLastest = true)
+        private string findLimitIPSW(IList list, bool bLatest = true)
         {
             string found = string.Empty;
             try
@@ -227,10 +227,9 @@ namespace FD_IPSW_Downloader
                 {
                     string clean_a = a.Split(new char[] { '_' })[1];
                     string clean_b = b.Split(new char[] { '_' })[1];
-                    Version va = new Version(clean_b);
-                    return va.CompareTo(new Version(clean_a));
+                    return new Version(clean_b).CompareTo(new Version(clean_a));
                 });
-                found = bLastest ? slist.First().Split(new char[] { '_' })[1] : slist.Last().Split(new char[] { '_' })[1];
+                found = bLatest ? slist.First().Split(new char[] { '_' })[1] : slist.Last().Split(new char[] { '_' })[1];
 
             }
             catch { }
@@ -239,7 +238,7 @@ namespace FD_IPSW_Downloader
         public int ReportAndCheckStart(bool checkStart=true)
         {
             string Method = MethodInfo.GetCurrentMethod().Name;
-            int iret = 0;
+            int iret = (int)ErrorID.FD_SUCCESS;
             logIt("Info", Method + "++");
             ReportHadFirmwares item;
             item.pc_id = this.g_macAddress;
@@ -297,7 +296,7 @@ namespace FD_IPSW_Downloader
         {
             string Method = MethodInfo.GetCurrentMethod().Name;
             logIt("Info", Method + "++");
-            int ret = -1;
+            int ret = (int)ErrorID.FD_FAIL;
             this.g_isDownload = true;
             if (loadIOSFile() == (int)ErrorID.FD_SUCCESS)
             {
@@ -461,7 +460,7 @@ namespace FD_IPSW_Downloader
             }
             catch (Exception ex)
             {
-                logIt("Error:Heartbeat", ex+""); ;
+                logIt("Error:Heartbeat", ex+"");
             }
             logIt("Debug:Heartbeat", "heartbeat..." + GetErrorString(iret));
             return iret;
@@ -549,8 +548,8 @@ namespace FD_IPSW_Downloader
             }
             string destPath = g_dmgFolder;
             logIt("info", destPath);
-            DriveInfo defendDrive = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(destPath)));
-            if (defendDrive.AvailableFreeSpace < 2147483648)//less than 2gb
+            DriveInfo destDrive = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(destPath)));
+            if (destDrive.AvailableFreeSpace < 2147483648)//less than 2gb
             {
                 logIt("Error:" + Method, "there is no enough space on drive");
                 return iret;
@@ -640,7 +639,7 @@ namespace FD_IPSW_Downloader
             int iret = (int)ErrorID.FD_FAIL;
             try
             {
-                if (exitsIpsw(firmware_id))
+                if (existsDMG(firmware_id))
                 {
                     return (int)ErrorID.FD_DMG_EXISTS;
                 }
@@ -670,7 +669,7 @@ namespace FD_IPSW_Downloader
                     {
                         using (var oStream = new BinaryReader(resp.GetResponseStream()))
                         {
-                            long totleLength = fsStream.Length + getContentLength(resp);
+                            long totalLength = fsStream.Length + getContentLength(resp);
                             const int bytesSize = 1024 * 16;//16k
                             byte[] btArr = new byte[bytesSize];
                             int readSize = 0;
@@ -682,7 +681,7 @@ namespace FD_IPSW_Downloader
                                     throw new Exception("User Stop!");
                                 }
                                 fsStream.Write(btArr, 0, readSize);
-                                progressBar(firmware_id, fsStream.Length, totleLength, ref prevProgress);
+                                progressBar(firmware_id, fsStream.Length, totalLength, ref prevProgress);
                             }
                         }
                     }
@@ -812,22 +811,22 @@ namespace FD_IPSW_Downloader
         private int getDownloadList()
         {
             logIt("Info", "getDownloadList++");
-            foreach (var ipsw in g_ipswList)
+            foreach (string ipsw in g_ipswList)
             {
-                if (exitsIpsw((string)ipsw))
+                if (existsDMG(ipsw))
                 {
                     continue;
                 }
                 DownloadJob item;
-                item.firmware_id = (string)ipsw;
+                item.firmware_id = ipsw;
                 item.url = null;
                 item.md5 = null;
-                g_jobs[(string)ipsw] = item;
+                g_jobs[ipsw] = item;
             }
             logIt("Info", "getDownloadList--");
             return (int)ErrorID.FD_SUCCESS;
         }
-        private bool exitsIpsw(string ipswName)
+        private bool existsDMG(string ipswName)
         {
             var item = (JObject)g_dmgSize[ipswName];
             if (item != null)
