@@ -55,15 +55,15 @@ namespace IPSWCleaner
             #endregion
 
             #region keep count
-            int nKeepQuanity = 3;
+            int nKeepQuantity = 3;
             if (ctx.Parameters.ContainsKey("keep"))
             {
                 // TryParse leaves zero on failure, so the default of three is restored. A parsed
                 // zero or negative count is passed on unchanged.
-                if (!Int32.TryParse(ctx.Parameters["keep"], out nKeepQuanity))
-                    nKeepQuanity = 3;
+                if (!Int32.TryParse(ctx.Parameters["keep"], out nKeepQuantity))
+                    nKeepQuantity = 3;
             }
-            win.nKeepQuantity = nKeepQuanity;
+            win.nKeepQuantity = nKeepQuantity;
            
             win.bAutoMode = ctx.Parameters.ContainsKey("auto");
             // All settings are assigned before Show so the window has them when it loads.

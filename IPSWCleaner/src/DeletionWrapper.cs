@@ -49,12 +49,12 @@ namespace IPSWCleaner
         {
             try
             {
-                string[] dict = Directory.GetFiles(dmgRoot, "*.ipsw");
+                string[] files = Directory.GetFiles(dmgRoot, "*.ipsw");
 
                 // The version is the second underscore-separated field, so
                 // Model_14.0.1_18A393_Restore.ipsw gives 14.0.1. A single name without that field
                 // makes the whole scan return null.
-                var dmgDict = (from ipsw in dict
+                var dmgDict = (from ipsw in files
                                group ipsw by new Version(Path.GetFileName(ipsw).Split('_')[1])
                                    into z
                                    orderby z.Key descending
@@ -109,17 +109,17 @@ namespace IPSWCleaner
 
                                 if (0 == string.Compare(jp.Name, "ipsw", true))
                                 {
-                                    List<string> listMode = (from info in model_ipsw
+                                    List<string> listIpsw = (from info in model_ipsw
                                                              where !String.IsNullOrEmpty(info.Value)
                                                              select info.Value).ToList();
-                                    model.AddRange(listMode);
+                                    model.AddRange(listIpsw);
                                 }
-                                else if (0 == string.Compare(jp.Name, "last_ipsw", true) && useLatestIpsw != false)
+                                else if (0 == string.Compare(jp.Name, "last_ipsw", true) && useLatestIpsw)
                                 {
-                                    List<string> listMode = (from info in model_ipsw
+                                    List<string> listIpsw = (from info in model_ipsw
                                                              where !String.IsNullOrEmpty(info.Value)
                                                              select info.Value).ToList();
-                                    model.AddRange(listMode);
+                                    model.AddRange(listIpsw);
                                 }
                                 else if (0 == string.Compare(jp.Name, "config", true))
                                 {
@@ -132,7 +132,7 @@ namespace IPSWCleaner
                     }
 
                     // Distinct drops names listed by more than one result.
-                    return (from md in model select md).Distinct().ToList();
+                    return model.Distinct().ToList();
                 }
             }
             catch (Exception ex)

@@ -38,14 +38,14 @@ namespace IPSWCleaner
 
         public string strProfileServerUrl
         {
-            get { return _strProfieServerUrl ; }
-            set { _strProfieServerUrl = value; }
+            get { return _strProfileServerUrl ; }
+            set { _strProfileServerUrl = value; }
         }
         public bool bAutoMode { get; set; }
         public int nKeepQuantity { get; set; }
         private string _strTargetFolderPath = String.Empty;
         private string _strJsonFilePath = String.Empty;
-        private string _strProfieServerUrl = "http://firmware-server.example/api/iosmonitor/query";
+        private string _strProfileServerUrl = "http://firmware-server.example/api/iosmonitor/query";
         public List<String> listLocal_ipsw = new List<string>();
         public List<String> listLocal_dmg = new List<string>();
         public List<String> listNeedDelete_ipsw = new List<string>();
@@ -118,13 +118,13 @@ namespace IPSWCleaner
             App.Current.Shutdown();
         }
 
-        private void delList(List<JsonDeleteClass> iDeletion)
+        private void delList(List<JsonDeleteClass> listDeletion)
         {
             try
             {
                 // Only ticked rows are deleted. A missing file is skipped silently. Any other I/O
                 // error propagates and stops the remaining deletions.
-                iDeletion.FindAll(item => item.bJsonDeleteSelect == true)
+                listDeletion.FindAll(item => item.bJsonDeleteSelect == true)
                 .ForEach(item =>
                 {
                     LogIt("******************" + item.jsonDeleteItemIPSW);
@@ -151,11 +151,11 @@ namespace IPSWCleaner
             DeleteButtonGray();
             if (Directory.Exists(strTargetFolderPath) == true)
             {
-                IList iList = new List<string>();
+                IList iLatest;
                 using (DeletionWrapper iDeletion = new DeletionWrapper(strTargetFolderPath, String.IsNullOrEmpty(strJsonFilePath) ? strProfileServerUrl : strJsonFilePath))
                 {
                     dicVersion = iDeletion.GetVersionList();
-                    iList = iDeletion.GetLatestIpsw();
+                    iLatest = iDeletion.GetLatestIpsw();
                 }
                 // The list box and the grid show the groups past the first nKeepQuantity, the same
                 // groups that auto mode deletes. With nKeepQuantity at 0 every group is shown.
@@ -169,7 +169,7 @@ namespace IPSWCleaner
                         jsonDeleteItemIPSW = Path.GetFileName(ipsw),
                         jsonDeleteItemDMG = findLimitDMG(ipsw, false),
                         bJsonDeleteSelect = false,
-                        bLatest = iList.Contains(Path.GetFileName(ipsw)),
+                        bLatest = iLatest.Contains(Path.GetFileName(ipsw)),
                     }).ToList();
                     el.ForEach(row => row.PropertyChanged += item_PropertyChanged);
                     listFinalJson.AddRange(el);
@@ -309,20 +309,20 @@ namespace IPSWCleaner
                     {
                         if (line.EndsWith("dmg"))
                         {
-                            string[] temp = line.Split(new char[] { ' ' });
+                            string[] elements = line.Split(new char[] { ' ' });
 
-                            long nTemp = 0;
-                            foreach (string s in temp)
+                            long nSize = 0;
+                            foreach (string s in elements)
                             {
                                 // The first token that parses as a long is taken as the size.
-                                if (long.TryParse(s, out nTemp))
+                                if (long.TryParse(s, out nSize))
                                     break;
-                            };
+                            }
                             // Entries are keyed by size, so a second image of the same size
                             // overwrites the first. A line with no numeric token is keyed 0. The
                             // last space-separated token is taken as the name, so a name
                             // containing spaces keeps only its final word.
-                            sList[nTemp] = temp[temp.Length - 1];
+                            sList[nSize] = elements[elements.Length - 1];
                         }
 
                     }
