@@ -40,14 +40,12 @@ namespace FD_IPSW_Downloader
 
             }
 
-            if (!isOnlyCopy)
+            if (isOnlyCopy)
             {
-                logIt("There is FD_IPSW_downloader running now");
-                Environment.Exit(100000);
+                // Created with initial ownership and kept in a static field so the name stays held
+                // while the form runs. A copy that created it in the meantime is told apart here.
+                _mutex = new System.Threading.Mutex(true, "fd_IPSW_downloader_71114", out isOnlyCopy);
             }
-            // Created with initial ownership and kept in a static field so the name stays held
-            // while the form runs. A copy that created it in the meantime is told apart here.
-            _mutex = new System.Threading.Mutex(true, "fd_IPSW_downloader_71114", out isOnlyCopy);
             if (!isOnlyCopy)
             {
                 logIt("There is FD_IPSW_downloader running now");
