@@ -12,7 +12,6 @@ namespace FD_IPSW_Downloader
     public class Form1 : Form
     {
         private string g_exePath;
-        private string g_domain = string.Empty;
         /// <summary>
         /// Log lines come from the work threads; timer1 moves them into the list on the UI thread.
         /// </summary>
@@ -86,7 +85,6 @@ namespace FD_IPSW_Downloader
         /// </summary>
         public void immediatePerform(string domain)
         {
-            this.g_domain = domain;
             ipswWrapper.getInstance().Domain = domain;
             ThreadPool.QueueUserWorkItem(this.workCycle);
         }
@@ -147,7 +145,7 @@ namespace FD_IPSW_Downloader
             }
             this.progressBar1.Value = (int)wrapper.downloadPercent;
             this.label1.Text = string.Format("MAC: {0}   Server: {1}   {2}   Latest version: {3}",
-                wrapper.MacAddress, this.g_domain, wrapper.isDownloading ? "Downloading" : "Idle", wrapper.LatestVersion);
+                wrapper.MacAddress, wrapper.Domain, wrapper.isDownloading ? "Downloading" : "Idle", wrapper.LatestVersion);
         }
 
         private void Form1_FormClosing(object sender, FormClosingEventArgs e)

@@ -74,6 +74,7 @@ namespace FD_IPSW_Downloader
         private string g_domain;
         public string Domain
         {
+            get { return g_domain; }
             set { g_domain = value; }
         }
         private JObject g_dmgSize;
