@@ -41,6 +41,13 @@ namespace IPSWCleaner
             get { return _strProfileServerUrl ; }
             set { _strProfileServerUrl = value; }
         }
+        /// <summary>
+        /// Where the latest-firmware list is read: the /json= file when given, else the /ps= URL.
+        /// </summary>
+        private string strLatestListPath
+        {
+            get { return String.IsNullOrEmpty(strJsonFilePath) ? strProfileServerUrl : strJsonFilePath; }
+        }
         public bool bAutoMode { get; set; }
         public int nKeepQuantity { get; set; }
         private string _strTargetFolderPath = String.Empty;
@@ -77,7 +84,7 @@ namespace IPSWCleaner
             try
             {
                 // The wrapper is disposed before deletion starts.
-                using (DeletionWrapper iDeletion = new DeletionWrapper(strTargetFolderPath, String.IsNullOrEmpty(strJsonFilePath) ? strProfileServerUrl : strJsonFilePath))
+                using (DeletionWrapper iDeletion = new DeletionWrapper(strTargetFolderPath, strLatestListPath))
                 {
                     var dic = iDeletion.GetVersionList();
                     var iLatest = iDeletion.GetLatestIpsw();
@@ -152,7 +159,7 @@ namespace IPSWCleaner
             if (Directory.Exists(strTargetFolderPath) == true)
             {
                 IList iLatest;
-                using (DeletionWrapper iDeletion = new DeletionWrapper(strTargetFolderPath, String.IsNullOrEmpty(strJsonFilePath) ? strProfileServerUrl : strJsonFilePath))
+                using (DeletionWrapper iDeletion = new DeletionWrapper(strTargetFolderPath, strLatestListPath))
                 {
                     dicVersion = iDeletion.GetVersionList();
                     iLatest = iDeletion.GetLatestIpsw();
